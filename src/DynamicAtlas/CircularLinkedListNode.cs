@@ -1,0 +1,55 @@
+using System;
+
+namespace DynamicAtlas
+{
+	public class CircularLinkedListNode<Type>
+	{
+		public Type Value;
+		public CircularLinkedListNode<Type> Next;
+		public CircularLinkedListNode<Type> Prev;
+
+		public CircularLinkedListNode() 
+		{
+			Value = default(Type);
+			Clear();
+		}
+
+		public CircularLinkedListNode( Type value ) 
+		{
+			Value = value;
+			Clear();
+		}
+
+		public CircularLinkedListNode<Type> First
+		{
+			get { return Next; }
+		}
+
+		public bool Empty
+		{
+			get { return Next == this; }
+		}
+
+		public void AddAfter( CircularLinkedListNode<Type> node )
+		{
+			var tmpNode = this.Next;
+			this.Next    = node;
+			node.Prev      = this;
+			node.Next      = tmpNode;
+			tmpNode.Prev = node;
+		}
+
+		public void Remove()
+		{
+			var p = this.Next;
+			var n = this.Prev;
+			p.Prev = n;
+			n.Next    = p;
+		}
+
+		public void Clear()
+		{
+			Next = Prev = this;
+		}
+	}
+}

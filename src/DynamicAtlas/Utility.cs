@@ -1,0 +1,19 @@
+using System;
+using System.Diagnostics;
+using UnityEngine;
+
+namespace DynamicAtlas
+{
+	public class Utility : MonoBehaviour
+	{
+		[Conditional("UNITY_EDITOR")]
+		public static void Assert(bool e)
+		{
+			if (!e)
+			{
+				throw new Exception();
+			}
+		}
+	}
+
+}
