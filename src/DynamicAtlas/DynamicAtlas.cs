@@ -306,7 +306,7 @@ namespace DynamicAtlas
 				var heightBits  = this.existFreeTileBits[widthIndex] & ~((1u << heightIndex) - 1u);
 				if (heightBits != 0u) 
 				{
-					heightIndex = Util.Ntz(heightBits);
+					heightIndex = Utility.Ntz(heightBits);
 					var tile = this._DetachFreeTile(widthIndex, heightIndex);
 					if (tile.height > height) {
 						this._AttachFreeTile(this._DivideTile(tile, height), widthIndex);

@@ -41,7 +41,7 @@ namespace DynamicAtlas
 			}
 
 			public	State	state;
-			public RenderResource renderResource;
+			public DynamicAtlas.RenderResource renderResource;
 			public ResourceLoader.Handle packData;//TexturePackはここに入る
 			public ResourceLoader.Handle packingTexture;
 			public IEnumerator IEnum;
@@ -525,7 +525,7 @@ namespace DynamicAtlas
 			resource.state = PackingResource.State.Rendering;
 
 			// エリアアロケータ
-			RenderResource renderResource = null;    
+			DynamicAtlas.RenderResource renderResource = null;    
 			bool finished = false;
 			renderResource = atlasManager.Blit(
 				(TexturePack)resource.packData.Data,

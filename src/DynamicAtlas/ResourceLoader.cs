@@ -80,7 +80,7 @@ namespace DynamicAtlas
 			foreach (var v in resource.handleList)
 			{
 				// !1 キャンセル終了とロード完了が同時に来る
-				DynamicAtlas.ResourceLoader.LoadCompletedOrCanceled del = v.onFinished;
+				ResourceLoader.LoadCompletedOrCanceled del = v.onFinished;
 				if (del != null)
 				{
 					v.onFinished = null;

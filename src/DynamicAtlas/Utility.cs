@@ -14,6 +14,12 @@ namespace DynamicAtlas
 				throw new Exception();
 			}
 		}
+
+		/// <summary>Number of trailing zero bits</summary>
+		public static int Ntz(uint x)
+		{
+			return System.Numerics.BitOperations.TrailingZeroCount(x);
+		}
 	}
 
 }
