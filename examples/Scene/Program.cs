@@ -36,7 +36,7 @@ public static class Scene
 		};
 		handler.m_CancelLoad = path => true;
 		handler.m_SetPriority = (key, priority) => true;
-		DynamicSpriteManager.SetVersionDic(new Dictionary<string, int> { { "DAT_pack0_DL", 1 }, { "DAA_pack0_DL", 1 } });
+		DynamicSpriteManager.SetVersionDic(new Dictionary<string, int> { { "DAT_pack0_DL", 2 }, { "DAA_pack0_DL", 3 } });
 		return root;
 	}
 
