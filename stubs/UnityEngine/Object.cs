@@ -102,7 +102,6 @@ namespace UnityEngine
 		private readonly List<Component> components = new List<Component>();
 		public bool activeSelf { get; private set; } = true;
 
-		public GameObject() : this("New Game Object") { }
 		public GameObject(string name) { this.name = name; }
 
 		public T AddComponent<T>() where T : Component { return (T)AddComponent(typeof(T)); }
@@ -189,11 +188,6 @@ namespace UnityEngine
 			foreach (var mb in Active()) { mb.StepCoroutines(); }
 			foreach (var mb in Active()) { mb.SendMessage("LateUpdate"); }
 			foreach (var mb in Active()) { mb.SendMessage("OnPostRender"); }
-		}
-
-		public static void RunFrames(int count)
-		{
-			for (int i = 0; i < count; i++) { RunFrame(); }
 		}
 
 		private static IEnumerable<MonoBehaviour> Active()

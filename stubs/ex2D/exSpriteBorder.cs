@@ -17,20 +17,6 @@ public class exSpriteBorder : exSpriteBase {
 	[SerializeField]
 	protected Color color_ = Color.white;
 
-	public float width {
-		get { return width_; }
-		set {
-			width_ = guiBorder_ ? Mathf.Max(guiBorder_.border.horizontal, value) : value;
-			updateFlags |= UpdateFlags.Vertex;
-		}
-	}
-	public float height {
-		get { return height_; }
-		set {
-			height_ = guiBorder_ ? Mathf.Max(guiBorder_.border.vertical, value) : value;
-			updateFlags |= UpdateFlags.Vertex;
-		}
-	}
 	public bool useAtlas {
 		get { return atlas_ != null && atlas_.elements != null && index_ >= 0 && index_ < atlas_.elements.Length; }
 	}
