@@ -21,11 +21,8 @@ public class exGUIBorder : ScriptableObject {
 }
 
 public class exCollisionHelper : MonoBehaviour {
+	// The plane beside it hands its mesh to the MeshCollider.
 	public void UpdateCollider() {
-		var col = GetComponent<Collider>() as MeshCollider;
-		var filter = GetComponent<MeshFilter>();
-		if(col && filter) {
-			col.sharedMesh = filter.sharedMesh;
-		}
+		GetComponent<exPlane>().UpdateColliderSize(0.0f);
 	}
 }
