@@ -74,7 +74,7 @@ public class AtlasTests
 		Assert.True(DynamicSpriteManager.CancelLoad("icon_a"));
 		Assert.True(DynamicSpriteManager.CancelLoad("icon_b"));
 		Assert.False(DynamicSpriteManager.CancelLoad("icon_a"));
-		// The released tiles are reused by the next load.
+		// The emptied atlas is dropped; the next load takes the same places in a new one.
 		Assert.True(Scene.LoadAndWait("icon_b"));
 		var c = Sprite("icon_b");
 		Assert.True(DynamicSpriteManager.NotifyBlitComplete(c));
@@ -106,6 +106,14 @@ public class AtlasTests
 			handler.m_RequestLoad = requestLoad;
 			handler.m_CancelLoad = cancelLoad;
 		}
+		// Released while its blit is pending, the texture's tiles are freed once the blit ends.
+		var atlases = root.GetComponent<DynamicAtlasManager>().dynamicsAtlasList;
+		int allocated = atlases.Sum(atlas => atlas.AllocCount());
+		DynamicSpriteManager.LoadAsync("icon_a", 1, ResourceLoader.PRIORITY.DECO_PARTS);
+		Engine.RunFrame();
+		Assert.True(DynamicSpriteManager.CancelLoad("icon_a"));
+		Engine.RunFrame();
+		Assert.Equal(allocated, atlases.Sum(atlas => atlas.AllocCount()));
 	}
 
 	[Fact]
@@ -168,6 +176,8 @@ public class AtlasTests
 		Assert.True(DynamicSpriteManager.NotifyBlitComplete(sprite));
 		Assert.IsType<RenderTexture>(sprite.GetComponent<Renderer>().sharedMaterial.mainTexture);
 		Assert.False(MaterialManager.I.IsManaged(packMaterial));
+		// Once blitted, the packing texture is gone and is not handed any more.
+		Assert.False(root.GetComponent<DynamicSpriteManager>()._NotifyLoadComplete(sprite));
 		// The name already shown is not handed again.
 		sprite.GetComponent<Renderer>().sharedMaterial = null;
 		Assert.True(DynamicSpriteManager.NotifyBlitComplete(sprite, "icon_b"));
@@ -212,6 +222,23 @@ public class AtlasTests
 	}
 
 	[Fact]
+	public void Atlas_TallTileSkipsShorterFreeTileInTopBucket()
+	{
+		var atlas = NewAtlas();
+		Atlas.RenderResource a, b, c, d, e;
+		atlas.PrepareRender(Pack(66, 540), out a);
+		atlas.PrepareRender(Pack(66, 468), out b);
+		atlas.PrepareRender(Pack(66, 720), out c);
+		atlas.PrepareRender(Pack(66, 288), out d);
+		atlas.Release(c);
+		atlas.Release(a);
+		// Free tiles from 540 px up share one list: the 540 px tile comes first, the 720 px one fits.
+		atlas.PrepareRender(Pack(66, 612), out e);
+		Assert.Equal("(66, 0)", e.runtimeTiles[0].position.ToString());
+		Assert.Equal(612, e.runtimeTiles[0].height);
+	}
+
+	[Fact]
 	public void AtlasManager_OpensDropsCompressesAndReleases()
 	{
 		var go = new GameObject("atlases");
@@ -229,10 +256,20 @@ public class AtlasTests
 		Assert.Equal(RenderTextureFormat.ARGB32, firstAtlas.AtlasFormat);
 		var empty = NewAtlas();
 		manager.dynamicsAtlasList.Add(empty);
+		// A column whose free space is taken exactly leaves no free tile, yet the atlas is in use.
+		var exact = NewAtlas();
+		Atlas.RenderResource top, rest;
+		exact.PrepareRender(Pack(66, 66), out top);
+		exact.PrepareRender(Pack(66, 936), out rest);
+		manager.dynamicsAtlasList.Add(exact);
 		Engine.RunFrame();
 		Assert.Equal(2, blits);
-		Assert.Equal(new[] { firstAtlas, second.atlas }, manager.dynamicsAtlasList);
+		Assert.Equal(new[] { firstAtlas, second.atlas, exact }, manager.dynamicsAtlasList);
 		Assert.Null(empty.texture);
+		exact.Release(top);
+		exact.Release(rest);
+		Engine.RunFrame();
+		Assert.Null(exact.texture);
 
 		manager.ReleaseRenderResource(first);
 		Assert.Same(firstAtlas, manager.Blit(full, new Texture2D(8, 8), null).atlas);
@@ -311,6 +348,8 @@ public class AtlasTests
 	{
 		Assert.Equal(1, DynamicAtlasMappingData.GetFromName("icon_b").tileTextureIndex);
 		Assert.Null(DynamicAtlasMappingData.GetFromName("missing"));
+		// A manager awakened again, as after a scene reload, reads the same mapping again.
+		DynamicSpriteManager.Init();
 		var mapping = ScriptableObject.CreateInstance<DynamicAtlasMappingData>();
 		mapping.mappingData = new List<DynamicAtlasMappingData.Data>
 		{

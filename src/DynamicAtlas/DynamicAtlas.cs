@@ -37,6 +37,8 @@ namespace DynamicAtlas
 		private CircularLinkedListNode<RuntimeTile>[,] freeTileChunks = null;
 		/// <summary>未使用高さのテクスチャチャンクのビットパターン配列</summary>
 		private uint[] existFreeTileBits = null;
+		/// <summary>確保中のテクスチャチャンク数</summary>
+		private int allocTileCount = 0;
 		/// <summary>テクスチャチャンクのプール</summary>
 		private static ClassPool<RuntimeTile> runtimeTilePool = null;
 
@@ -207,6 +209,7 @@ namespace DynamicAtlas
 				if (tile != null)
 				{
 					runtimeTiles[i] = tile;
+					allocTileCount++;
 					drawRects[i] = _TileToDrawRect(tile, tileSizes[i]);
 				}
 				else
@@ -277,6 +280,7 @@ namespace DynamicAtlas
 		private void _FreeTile(RuntimeTile tile)
 		{
 			var index = _WidthToChunkIndex (tile.width);
+			allocTileCount--;
 			tile = this._MergeTileIfFree( tile, tile.node.Prev.Value , index );
 			tile = this._MergeTileIfFree( tile, tile.node.Next.Value , index );
 			this._AttachFreeTile( tile, index );
@@ -307,11 +311,17 @@ namespace DynamicAtlas
 				if (heightBits != 0u) 
 				{
 					heightIndex = Utility.Ntz(heightBits);
-					var tile = this._DetachFreeTile(widthIndex, heightIndex);
-					if (tile.height > height) {
-						this._AttachFreeTile(this._DivideTile(tile, height), widthIndex);
+					// 最大の高さインデックスには要求より低いチャンクも入るので、収まるものを探す
+					var node = this.freeTileChunks[widthIndex, heightIndex].First;
+					while (node.Value != null && node.Value.height < height) { node = node.Next; }
+					if (node.Value != null)
+					{
+						var tile = this._DetachFreeTile(node.Value, widthIndex);
+						if (tile.height > height) {
+							this._AttachFreeTile(this._DivideTile(tile, height), widthIndex);
+						}
+						return tile;
 					}
-					return tile;
 				}
 			}
 			if (usedWidth + width <= this.texture.width) 
@@ -368,22 +378,7 @@ namespace DynamicAtlas
 
 		public int AllocCount()
 		{
-			if(this.freeTileChunks == null)
-			{
-				return 0;
-			}
-			var widthSize = this.freeTileChunks.GetLength(0);
-			var heightSize = this.freeTileChunks.GetLength(1);
-			int count = 0;
-			for (int i = 0; i < widthSize; i++) 
-			{
-				for (int j = 0; j < heightSize; j++) 
-				{
-					if(!this.freeTileChunks[i,j].Empty)
-						count++;
-				}
-			}
-			return count;
+			return allocTileCount;
 		}
 
 		private RuntimeTile _DetachFreeTile(int widthIndex, int heightIndex) 

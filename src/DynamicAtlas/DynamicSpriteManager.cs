@@ -87,7 +87,7 @@ namespace DynamicAtlas
 			}
 			foreach (DynamicAtlasMappingData.Data mappingData in m_MappingData.mappingData)
 			{
-				m_MappingDic.Add(mappingData.textureName, mappingData.packingName);
+				m_MappingDic.TryAdd(mappingData.textureName, mappingData.packingName);
 			}
 		}
 
@@ -318,7 +318,8 @@ namespace DynamicAtlas
 				return true;
 			}
 
-			if ((context.resource != null) && (context.resource.IEnum != null))
+			// レンダリング中はコルーチンが転写完了後に自分で解放する
+			if ((context.resource != null) && (context.resource.IEnum != null) && (context.resource.state != PackingResource.State.Rendering))
 			{
 				StopCoroutine(context.resource.IEnum);
 				context.resource.IEnum = null;
@@ -576,6 +577,11 @@ namespace DynamicAtlas
 			// パッキングされたデータをロード済みの時
 			if (spriteTable.TryGetValue(packingName, out context))
 			{
+				// ロード前と転写後はパッキングテクスチャを持っていない
+				if ((context.resource.packData == null) || (context.resource.packingTexture == null))
+				{
+					return	false;
+				}
 				// メモリ永続化用
 				context.mapping = DynamicAtlasMappingData.GetFromName(sprite.GetReadTextureName());
 
