@@ -34,7 +34,7 @@ public class exSpriteBorderGaugeBar : exSpriteBorder
         {
             this.isVertical = value;
             // Orientation changes both positions and texture coordinates, so both are flagged.
-            this.updateFlags = exPlane.UpdateFlags.Vertex | exPlane.UpdateFlags.UV;
+            this.updateFlags |= exPlane.UpdateFlags.Vertex | exPlane.UpdateFlags.UV;
         }
     }
     /// <summary>
@@ -56,7 +56,7 @@ public class exSpriteBorderGaugeBar : exSpriteBorder
             if (this.barValue_ != tempValue)
             {
                 this.barValue_ = tempValue;
-                this.updateFlags = exPlane.UpdateFlags.Vertex | exPlane.UpdateFlags.UV;
+                this.updateFlags |= exPlane.UpdateFlags.Vertex | exPlane.UpdateFlags.UV;
             }
         }
     }

@@ -86,12 +86,14 @@ public class exSpriteMultiBorder : exSpriteBase {
 		get { return index_; }
         set {
             index_ = value;
+            updateFlags |= exPlane.UpdateFlags.UV;
         }
     }
     public int index2 {
         get { return index2_; }
         set {
             index2_ = value;
+            updateFlags |= exPlane.UpdateFlags.UV;
         }
     }
     public bool useAtlas {
@@ -688,10 +690,10 @@ public class exSpriteMultiBorder : exSpriteBase {
 		}
 		
 		if(guiBorder_ != _border) {
-			// Vertices are rebuilt only when the inset values differ, not when a different border
-			// object has the same insets.
+			// Vertices and UVs are rebuilt only when the inset values differ, not when a different
+			// border object has the same insets.
 			if(guiBorder_ == null || guiBorder_.border != _border.border) {
-				updateFlags |= exPlane.UpdateFlags.Vertex;
+				updateFlags |= exPlane.UpdateFlags.Vertex | exPlane.UpdateFlags.UV;
 			}
 			guiBorder_ = _border;
 		}
@@ -718,7 +720,7 @@ public class exSpriteMultiBorder : exSpriteBase {
 
         if( guiBorder2_ != _border ) {
             if( guiBorder2_ == null || guiBorder2_.border != _border.border ) {
-                updateFlags |= exPlane.UpdateFlags.Vertex;
+                updateFlags |= exPlane.UpdateFlags.Vertex | exPlane.UpdateFlags.UV;
             }
             guiBorder2_ = _border;
         }

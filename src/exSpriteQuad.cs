@@ -44,7 +44,7 @@ public class exSpriteQuad : exSprite
                     texHeight = element.originalHeight * realScale.y;
                     texRect = new Rect(element.trimRect.x * realScale.x, element.trimRect.y * realScale.y, element.trimRect.width * realScale.x, element.trimRect.height * realScale.y);
                 }
-                else if (GetComponent<Renderer>().sharedMaterial != null)
+                else if (GetComponent<Renderer>().sharedMaterial != null && GetComponent<Renderer>().sharedMaterial.mainTexture != null)
                 {
                     Texture tex = GetComponent<Renderer>().sharedMaterial.mainTexture;
                     texWidth = tex.width * realScale.x;
