@@ -381,22 +381,6 @@ namespace DynamicAtlas
 			return allocTileCount;
 		}
 
-		private RuntimeTile _DetachFreeTile(int widthIndex, int heightIndex) 
-		{
-			// recieve free node
-			var first = this.freeTileChunks[widthIndex, heightIndex];
-			var node  = first.First;
-			node.Remove();
-			if (first.Empty) {
-				this.existFreeTileBits[widthIndex] &= ~(1u << (heightIndex & MaxTileChunkHeight));
-			}
-			RuntimeTile tile = node.Value;
-
-			totalFreeArea[widthIndex] -= tile.height;
-			tile.free = false;
-
-			return tile;
-		}
 		private RuntimeTile _DetachFreeTile(RuntimeTile tile, int widthIndex) 
 		{
 			var heightIndex = _HeightToIndex( tile.height );
