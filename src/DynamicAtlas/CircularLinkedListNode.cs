@@ -41,10 +41,10 @@ namespace DynamicAtlas
 
 		public void Remove()
 		{
-			var p = this.Next;
-			var n = this.Prev;
-			p.Prev = n;
-			n.Next    = p;
+			var next = this.Next;
+			var prev = this.Prev;
+			next.Prev = prev;
+			prev.Next    = next;
 		}
 
 		public void Clear()

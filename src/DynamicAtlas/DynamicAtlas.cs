@@ -119,10 +119,10 @@ namespace DynamicAtlas
 				return null;
 			}
 			// テクスチャチャンク情報から、テクスチャアトラス情報を算出
-			var dstRects = texturePack.tileRectOnPack;
-			Rect[] srcRects;
+			var srcRects = texturePack.tileRectOnPack;
+			Rect[] dstRects;
 			RuntimeTile[] runTimeTiles;
-			if( !this._CreateDstRectAndTile(texturePack, out srcRects, out runTimeTiles) )
+			if( !this._CreateDstRectAndTile(texturePack, out dstRects, out runTimeTiles) )
 			{
 				return null;
 			}
@@ -130,14 +130,14 @@ namespace DynamicAtlas
 			{
 				rr.atlas = this;
 				rr.runtimeTiles = runTimeTiles;
-				this._SetUv (rr, texturePack, srcRects);
+				this._SetUv (rr, texturePack, dstRects);
 			}
 			outRenderResource = rr;
 			return new DynamicAtlasRenderer.RenderContext
 			{
 				dst = this.texture,
-				dstRects = srcRects,
-				srcRects = dstRects,
+				dstRects = dstRects,
+				srcRects = srcRects,
 			};
 		}
 
@@ -232,9 +232,8 @@ namespace DynamicAtlas
 			// 確保の可能性があるか確認
 			int cost = 0;
 			foreach (var area in texturePack.needTileArea) {
-				int t = this.texture.height;
 				if (this.totalFreeArea[_WidthToChunkIndex(area.width)] < area.totalHeight) {
-					cost += area.width * ((area.totalHeight + t - 1) / t);
+					cost += area.width * ((area.totalHeight + this.texture.height - 1) / this.texture.height);
 				}
 			}
 			if (usedWidth + cost > this.texture.width) {
@@ -367,13 +366,12 @@ namespace DynamicAtlas
 		{
 			tile.free					= true;
 			totalFreeArea[widthIndex]	+= tile.height;
-			RuntimeTile node = tile;
 			var heightIndex = _HeightToIndex(tile.height);
 			var first = this.freeTileChunks[ widthIndex, heightIndex ];
 			if ( first.Empty ) {
 				this.existFreeTileBits[ widthIndex ] |= 1u << (heightIndex & MaxTileChunkHeight);
 			}
-			first.AddAfter ( node.freeNode );
+			first.AddAfter ( tile.freeNode );
 		}
 
 		public int AllocCount()

@@ -97,7 +97,6 @@ namespace DynamicAtlas
 					needsUnloadUnused = true;
 					dynamicsAtlasList.RemoveAt(i);
 					atlas.ReleaseResource();
-					atlas = null;
 				} 
 				else 
 				{

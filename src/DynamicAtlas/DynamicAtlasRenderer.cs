@@ -37,7 +37,7 @@ namespace DynamicAtlas
 			var previous = RenderTexture.active;
 			RenderTexture target = null;
 			GL.PushMatrix();
-			GL.LoadProjectionMatrix(Matrix4x4.Ortho(0f, 1024f, 1024f, 0f, -1f, 100f));
+			GL.LoadProjectionMatrix(Matrix4x4.Ortho(0f, DynamicAtlas.AtlasSize, DynamicAtlas.AtlasSize, 0f, -1f, 100f));
 			int blits = 0;
 			while (blits < this.maxBlitTexturePerFrame && renderQueue.Count > 0) 
 			{
@@ -82,9 +82,9 @@ namespace DynamicAtlas
 			var srcRects = context.srcRects;
 			var texture  = context.src;
 			int size = Mathf.Min ( this.maxBlitTexturePerFrame - blits, srcRects.Length - context.blits);
-			for (int max = context.blits, end = context.blits + size; max < end; ++max) 
+			for (int i = context.blits, end = context.blits + size; i < end; ++i) 
 			{
-				Graphics.DrawTexture(dstRects[max], texture, srcRects[max], 0, 0, 0, 0, blitMaterial);
+				Graphics.DrawTexture(dstRects[i], texture, srcRects[i], 0, 0, 0, 0, blitMaterial);
 
 			}
 			blits += size;
