@@ -200,7 +200,7 @@ namespace DynamicAtlas
 			}
 
 			if (highPriorityWriteFlag){
-				if ((int)context.resource.priority < (int)priority){
+				if (context.resource.priority < priority){
 					context.resource.priority = priority;
 				}
 			}
@@ -387,7 +387,7 @@ namespace DynamicAtlas
 			ResourceLoader.Resource resPackTexture = null;
 			ResourceHolder resPackTextureHolder = null;
 
-			string fineName = null;
+			string fileName = null;
 			string textureName = null;
 			string dataName = null;
 			int textureVersion = 0;
@@ -405,7 +405,7 @@ namespace DynamicAtlas
 					resPackDataHolder = null;
 					resPackTexture = ResourceLoaderWithAsset.CreateResource(resource.key.packingTexturePath, resource.priority);
 					resPackTextureHolder = null;
-					fineName = ResourceLoaderWithAsset.pathToFile(resource.key.packingDataPath);
+					fileName = ResourceLoaderWithAsset.pathToFile(resource.key.packingDataPath);
 
 					//　バージョンの辞書がセットされるまで待つ
 					do
@@ -429,7 +429,7 @@ namespace DynamicAtlas
 
 					if(resPackTexture != null){
 						// バージョン確認
-						textureName = AssetBundleUtil.ToTextureFormat(fineName);
+						textureName = AssetBundleUtil.ToTextureFormat(fileName);
 						if(m_VersionDic.TryGetValue(textureName,out tempVersion))
 						{ 
 							textureVersion = tempVersion;
@@ -457,7 +457,7 @@ namespace DynamicAtlas
 					
 					if(resPackData != null){
 						// バージョン確認
-						dataName = AssetBundleUtil.ToDataFormat(fineName);
+						dataName = AssetBundleUtil.ToDataFormat(fileName);
 						if(m_VersionDic.TryGetValue(dataName,out tempVersion))
 						{ 
 							dataVersion = tempVersion;
@@ -526,9 +526,8 @@ namespace DynamicAtlas
 			resource.state = PackingResource.State.Rendering;
 
 			// エリアアロケータ
-			DynamicAtlas.RenderResource renderResource = null;    
 			bool finished = false;
-			renderResource = atlasManager.Blit(
+			DynamicAtlas.RenderResource renderResource = atlasManager.Blit(
 				(TexturePack)resource.packData.Data,
 				(Texture2D)resource.packingTexture.Data,
 				() => { 
@@ -666,8 +665,8 @@ namespace DynamicAtlas
 			Vector2[][] uvArray         = context.resource.renderResource.uvArray;
 			var mapping                 = context.mapping;
 			TexturePack.TileTexture tileTexture = tp.tileTextures[mapping.tileTextureIndex];
-			Vector2[] rect              = uvArray[mapping.tileTextureIndex];
-			sprite.OnBlitComplete(tileTexture, rect, context.resource.renderResource.atlas);
+			Vector2[] uvs               = uvArray[mapping.tileTextureIndex];
+			sprite.OnBlitComplete(tileTexture, uvs, context.resource.renderResource.atlas);
 			return	true;
 		}
 

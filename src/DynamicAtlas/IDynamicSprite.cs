@@ -5,7 +5,7 @@ namespace DynamicAtlas
 {
     public interface IDynamicSprite
     {
-        void OnLoadCompletePackTexture(TexturePack.TileTexture tileTexure, Texture packTexture);
-        void OnBlitComplete(TexturePack.TileTexture tileTexure, Vector2[] uvs, DynamicAtlas atlas);
+        void OnLoadCompletePackTexture(TexturePack.TileTexture tileTexture, Texture packTexture);
+        void OnBlitComplete(TexturePack.TileTexture tileTexture, Vector2[] uvs, DynamicAtlas atlas);
     }
 }

@@ -175,7 +175,7 @@ namespace DynamicAtlas
 		// パスの最後のだけファイル名
 		public static string pathToFile(string path)
 		{
-			string[] splitStr = path.Split("/"[0]);
+			string[] splitStr = path.Split('/');
 			return splitStr[splitStr.Length - 1];
 		}
 	}
