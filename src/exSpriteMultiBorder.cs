@@ -352,8 +352,8 @@ public class exSpriteMultiBorder : exSpriteBase {
 
                 // Pixel insets are turned into UV units using the full atlas texture size. For
                 // example, an 8 px inset on a 256 px wide atlas gives 0.03125.
-                float guiBorder_width = (float)guiBorder_.border.left / (float)atlas_.texture.width;
-                float guiBorder_height = (float)guiBorder_.border.right / (float)atlas_.texture.width;
+                float guiBorder_left_width = (float)guiBorder_.border.left / (float)atlas_.texture.width;
+                float guiBorder_right_width = (float)guiBorder_.border.right / (float)atlas_.texture.width;
                 float guiBorder_top_height = (float)guiBorder_.border.top / (float)atlas_.texture.height;
                 float guiBorder_bottom_height = (float)guiBorder_.border.bottom / (float)atlas_.texture.height;
 
@@ -363,9 +363,9 @@ public class exSpriteMultiBorder : exSpriteBase {
                 // 1
                 float left1_uv_pos_x = uv_left_x;
                 // 2
-                float left2_uv_pos_x = uv_left_x + guiBorder_width;
+                float left2_uv_pos_x = uv_left_x + guiBorder_left_width;
                 // 3
-                float left3_uv_pos_x = uv_left_xm - guiBorder_height;
+                float left3_uv_pos_x = uv_left_xm - guiBorder_right_width;
                 // 4
                 float left4_uv_pos_x = uv_left_xm;
 
@@ -405,8 +405,8 @@ public class exSpriteMultiBorder : exSpriteBase {
                 uv_left_ym = elem2.coords.yMax;
 
 
-                guiBorder_width = (float)guiBorder2_.border.left / (float)atlas_.texture.width;
-                guiBorder_height = (float)guiBorder2_.border.right / (float)atlas_.texture.width;
+                guiBorder_left_width = (float)guiBorder2_.border.left / (float)atlas_.texture.width;
+                guiBorder_right_width = (float)guiBorder2_.border.right / (float)atlas_.texture.width;
                 guiBorder_top_height = (float)guiBorder2_.border.top / (float)atlas_.texture.height;
                 guiBorder_bottom_height = (float)guiBorder2_.border.bottom / (float)atlas_.texture.height;
 
@@ -416,9 +416,9 @@ public class exSpriteMultiBorder : exSpriteBase {
                 // 1
                 left1_uv_pos_x = uv_left_x;
                 // 2
-                left2_uv_pos_x = uv_left_x + guiBorder_width;
+                left2_uv_pos_x = uv_left_x + guiBorder_left_width;
                 // 3
-                left3_uv_pos_x = uv_left_xm - guiBorder_height;
+                left3_uv_pos_x = uv_left_xm - guiBorder_right_width;
                 // 4
                 left4_uv_pos_x = uv_left_xm;
 
@@ -458,8 +458,8 @@ public class exSpriteMultiBorder : exSpriteBase {
                 // halves then sample the whole 0..1 texture using the first border's insets.
                 Texture tex = GetComponent<Renderer>().sharedMaterial.mainTexture;
 
-                float guiBorder_width = (float)guiBorder_.border.left / (float)tex.width;
-                float guiBorder_height = (float)guiBorder_.border.right / (float)tex.width;
+                float guiBorder_left_width = (float)guiBorder_.border.left / (float)tex.width;
+                float guiBorder_right_width = (float)guiBorder_.border.right / (float)tex.width;
                 float guiBorder_top_height = (float)guiBorder_.border.top / (float)tex.height;
                 float guiBorder_bottom_height = (float)guiBorder_.border.bottom / (float)tex.height;
 
@@ -469,9 +469,9 @@ public class exSpriteMultiBorder : exSpriteBase {
                 // 1
                 float left1_uv_pos_x = tex_x;
                 // 2
-                float left2_uv_pos_x = tex_x + guiBorder_width;
+                float left2_uv_pos_x = tex_x + guiBorder_left_width;
                 // 3
-                float left3_uv_pos_x = tex_width - guiBorder_height;
+                float left3_uv_pos_x = tex_width - guiBorder_right_width;
                 // 4
                 float left4_uv_pos_x = tex_width;
 
@@ -506,9 +506,9 @@ public class exSpriteMultiBorder : exSpriteBase {
                 // 1
                 left1_uv_pos_x = tex_x;
                 // 2
-                left2_uv_pos_x = tex_x + guiBorder_width;
+                left2_uv_pos_x = tex_x + guiBorder_left_width;
                 // 3
-                left3_uv_pos_x = tex_width - guiBorder_height;
+                left3_uv_pos_x = tex_width - guiBorder_right_width;
                 // 4
                 left4_uv_pos_x = tex_width;
 
