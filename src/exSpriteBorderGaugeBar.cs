@@ -49,13 +49,12 @@ public class exSpriteBorderGaugeBar : exSpriteBorder
         }
         set
         {
-            float tempValue = value;
             // The value is clamped to 0..1, so 1.5 becomes 1 and -0.2 becomes 0. An unchanged
             // value sets no flags and causes no rebuild.
-            tempValue = Mathf.Min(Mathf.Max(tempValue, 0), 1);
-            if (this.barValue_ != tempValue)
+            float clampedValue = Mathf.Min(Mathf.Max(value, 0), 1);
+            if (this.barValue_ != clampedValue)
             {
-                this.barValue_ = tempValue;
+                this.barValue_ = clampedValue;
                 this.updateFlags |= exPlane.UpdateFlags.Vertex | exPlane.UpdateFlags.UV;
             }
         }
@@ -79,172 +78,172 @@ public class exSpriteBorderGaugeBar : exSpriteBorder
     {
         // Fractions are taken from the mesh as it stands, so this must run on full-size geometry.
         // On a mesh that is already shrunk, they are measured against the shrunk extent.
-        Vector3[] temV3 = _mesh.vertices;
-        Vector2[] temV2 = _mesh.uv;
-        float[] temf = new float[4];
+        Vector3[] vertices = _mesh.vertices;
+        Vector2[] uvs = _mesh.uv;
+        float[] fractions = new float[4];
         if (!isVertical)
         {
-            // Vertices form a 4x4 grid, four per row (0-3 top, 12-15 bottom). temf holds each
+            // Vertices form a 4x4 grid, four per row (0-3 top, 12-15 bottom). fractions holds each
             // column edge as a fraction of the full width, from the right edge (1) to the left
-            // edge (0). For example, columns at x 0, 10, 90, 100 give temf 1, 0.9, 0.1, 0.
-            float tem = temV3[3].x - temV3[0].x;
-            temf[0] = (temV3[3].x - temV3[0].x) / tem;
-            temf[1] = (temV3[2].x - temV3[0].x) / tem;
-            temf[2] = (temV3[1].x - temV3[0].x) / tem;
-            temf[3] = (temV3[0].x - temV3[0].x) / tem;
+            // edge (0). For example, columns at x 0, 10, 90, 100 give fractions 1, 0.9, 0.1, 0.
+            float length = vertices[3].x - vertices[0].x;
+            fractions[0] = (vertices[3].x - vertices[0].x) / length;
+            fractions[1] = (vertices[2].x - vertices[0].x) / length;
+            fractions[2] = (vertices[1].x - vertices[0].x) / length;
+            fractions[3] = (vertices[0].x - vertices[0].x) / length;
             // Only the column edges to the right of the fill point move onto it. u is interpolated
             // inside the crossed segment, so the border texture is cropped rather than squeezed.
             // With the numbers above, 0.95 puts the right edge at 95 and u halfway between the u
             // of columns 2 and 3.
-            if (barValue_ >= temf[1])
+            if (barValue_ >= fractions[1])
             {               
-                float temvalue = barValue_ * tem + temV3[0].x;
-                temV3[3].x = temvalue;
-                temV3[7].x = temvalue;
-                temV3[11].x = temvalue;
-                temV3[15].x = temvalue;
-                float temuvva = (barValue_ - temf[1]) / (temf[0] - temf[1]);
-                float temuvval = temV2[2].x + (temV2[3].x - temV2[2].x) * temuvva;
-                temV2[3].x = temuvval;
-                temV2[7].x = temuvval;
-                temV2[11].x = temuvval;
-                temV2[15].x = temuvval;
+                float barEnd = barValue_ * length + vertices[0].x;
+                vertices[3].x = barEnd;
+                vertices[7].x = barEnd;
+                vertices[11].x = barEnd;
+                vertices[15].x = barEnd;
+                float segmentFraction = (barValue_ - fractions[1]) / (fractions[0] - fractions[1]);
+                float barEndUv = uvs[2].x + (uvs[3].x - uvs[2].x) * segmentFraction;
+                uvs[3].x = barEndUv;
+                uvs[7].x = barEndUv;
+                uvs[11].x = barEndUv;
+                uvs[15].x = barEndUv;
             }
-            else if (barValue_ >= temf[2])
+            else if (barValue_ >= fractions[2])
             {
-                float temvalue = barValue_ * tem + temV3[0].x;
-                temV3[2].x = temvalue;
-                temV3[3].x = temvalue;
-                temV3[6].x = temvalue;
-                temV3[7].x = temvalue;
-                temV3[10].x = temvalue;
-                temV3[11].x = temvalue;
-                temV3[14].x = temvalue;
-                temV3[15].x = temvalue;
-                float temuvva = (barValue_ - temf[2]) / (temf[1] - temf[2]);
-                float temuvval = temV2[1].x + (temV2[2].x - temV2[1].x) * temuvva;
-                temV2[2].x = temuvval;
-                temV2[3].x = temuvval;
-                temV2[6].x = temuvval;
-                temV2[7].x = temuvval;
-                temV2[10].x = temuvval;
-                temV2[11].x = temuvval;
-                temV2[14].x = temuvval;
-                temV2[15].x = temuvval;
+                float barEnd = barValue_ * length + vertices[0].x;
+                vertices[2].x = barEnd;
+                vertices[3].x = barEnd;
+                vertices[6].x = barEnd;
+                vertices[7].x = barEnd;
+                vertices[10].x = barEnd;
+                vertices[11].x = barEnd;
+                vertices[14].x = barEnd;
+                vertices[15].x = barEnd;
+                float segmentFraction = (barValue_ - fractions[2]) / (fractions[1] - fractions[2]);
+                float barEndUv = uvs[1].x + (uvs[2].x - uvs[1].x) * segmentFraction;
+                uvs[2].x = barEndUv;
+                uvs[3].x = barEndUv;
+                uvs[6].x = barEndUv;
+                uvs[7].x = barEndUv;
+                uvs[10].x = barEndUv;
+                uvs[11].x = barEndUv;
+                uvs[14].x = barEndUv;
+                uvs[15].x = barEndUv;
             }
-            else if (barValue_ >= temf[3])
+            else if (barValue_ >= fractions[3])
             {
                 // At 0, every column edge except the left one collapses onto the left edge,
                 // leaving zero width.
-                float temvalue = barValue_ * tem + temV3[0].x;
-                temV3[1].x = temvalue;
-                temV3[2].x = temvalue;
-                temV3[3].x = temvalue;
-                temV3[5].x = temvalue;
-                temV3[6].x = temvalue;
-                temV3[7].x = temvalue;
-                temV3[9].x = temvalue;
-                temV3[10].x = temvalue;
-                temV3[11].x = temvalue;
-                temV3[13].x = temvalue;
-                temV3[14].x = temvalue;
-                temV3[15].x = temvalue;
-                float temuvva = (barValue_ - temf[3]) / (temf[2] - temf[3]);
-                float temuvval = temV2[0].x + (temV2[1].x - temV2[0].x) * temuvva;
-                temV2[1].x = temuvval;
-                temV2[2].x = temuvval;
-                temV2[3].x = temuvval;
-                temV2[5].x = temuvval;
-                temV2[6].x = temuvval;
-                temV2[7].x = temuvval;
-                temV2[9].x = temuvval;
-                temV2[10].x = temuvval;
-                temV2[11].x = temuvval;
-                temV2[13].x = temuvval;
-                temV2[14].x = temuvval;
-                temV2[15].x = temuvval;
+                float barEnd = barValue_ * length + vertices[0].x;
+                vertices[1].x = barEnd;
+                vertices[2].x = barEnd;
+                vertices[3].x = barEnd;
+                vertices[5].x = barEnd;
+                vertices[6].x = barEnd;
+                vertices[7].x = barEnd;
+                vertices[9].x = barEnd;
+                vertices[10].x = barEnd;
+                vertices[11].x = barEnd;
+                vertices[13].x = barEnd;
+                vertices[14].x = barEnd;
+                vertices[15].x = barEnd;
+                float segmentFraction = (barValue_ - fractions[3]) / (fractions[2] - fractions[3]);
+                float barEndUv = uvs[0].x + (uvs[1].x - uvs[0].x) * segmentFraction;
+                uvs[1].x = barEndUv;
+                uvs[2].x = barEndUv;
+                uvs[3].x = barEndUv;
+                uvs[5].x = barEndUv;
+                uvs[6].x = barEndUv;
+                uvs[7].x = barEndUv;
+                uvs[9].x = barEndUv;
+                uvs[10].x = barEndUv;
+                uvs[11].x = barEndUv;
+                uvs[13].x = barEndUv;
+                uvs[14].x = barEndUv;
+                uvs[15].x = barEndUv;
             }
         }
         else
         {
             // Vertical mode measures from the bottom row (12-15) up to the top row (0-3), so the
             // bar shrinks toward the bottom.
-            float tem = temV3[0].y - temV3[12].y;
-            temf[0] = (temV3[0].y - temV3[12].y) / tem;
-            temf[1] = (temV3[4].y - temV3[12].y) / tem;
-            temf[2] = (temV3[8].y - temV3[12].y) / tem;
-            temf[3] = (temV3[12].y - temV3[12].y) / tem;
+            float length = vertices[0].y - vertices[12].y;
+            fractions[0] = (vertices[0].y - vertices[12].y) / length;
+            fractions[1] = (vertices[4].y - vertices[12].y) / length;
+            fractions[2] = (vertices[8].y - vertices[12].y) / length;
+            fractions[3] = (vertices[12].y - vertices[12].y) / length;
             // Row 4's fraction marks where the top border begins. Above it, only the top row
             // moves, and v is cropped between rows 4 and 0.
-            if (barValue_ >= temf[1])
+            if (barValue_ >= fractions[1])
             {
-                float temvalue = barValue_ * tem + temV3[12].y;
-                temV3[0].y = temvalue;
-                temV3[1].y = temvalue;
-                temV3[2].y = temvalue;
-                temV3[3].y = temvalue;
-                float temuvva = (barValue_ - temf[1]) / (temf[0] - temf[1]);
-                float temuvval = temV2[4].y + (temV2[0].y - temV2[4].y) * temuvva;
-                temV2[0].y = temuvval;
-                temV2[1].y = temuvval;
-                temV2[2].y = temuvval;
-                temV2[3].y = temuvval;
+                float barEnd = barValue_ * length + vertices[12].y;
+                vertices[0].y = barEnd;
+                vertices[1].y = barEnd;
+                vertices[2].y = barEnd;
+                vertices[3].y = barEnd;
+                float segmentFraction = (barValue_ - fractions[1]) / (fractions[0] - fractions[1]);
+                float barEndUv = uvs[4].y + (uvs[0].y - uvs[4].y) * segmentFraction;
+                uvs[0].y = barEndUv;
+                uvs[1].y = barEndUv;
+                uvs[2].y = barEndUv;
+                uvs[3].y = barEndUv;
             }
-            else if (barValue_ >= temf[2])
+            else if (barValue_ >= fractions[2])
             {
-                float temvalue = barValue_ * tem + temV3[12].y;
-                temV3[0].y = temvalue;
-                temV3[4].y = temvalue;
-                temV3[1].y = temvalue;
-                temV3[5].y = temvalue;
-                temV3[2].y = temvalue;
-                temV3[6].y = temvalue;
-                temV3[3].y = temvalue;
-                temV3[7].y = temvalue;
-                float temuvva = (barValue_ - temf[2]) / (temf[1] - temf[2]);
-                float temuvval = temV2[8].y + (temV2[4].y - temV2[8].y) * temuvva;
-                temV2[0].y = temuvval;
-                temV2[4].y = temuvval;
-                temV2[1].y = temuvval;
-                temV2[5].y = temuvval;
-                temV2[2].y = temuvval;
-                temV2[6].y = temuvval;
-                temV2[3].y = temuvval;
-                temV2[7].y = temuvval;
+                float barEnd = barValue_ * length + vertices[12].y;
+                vertices[0].y = barEnd;
+                vertices[4].y = barEnd;
+                vertices[1].y = barEnd;
+                vertices[5].y = barEnd;
+                vertices[2].y = barEnd;
+                vertices[6].y = barEnd;
+                vertices[3].y = barEnd;
+                vertices[7].y = barEnd;
+                float segmentFraction = (barValue_ - fractions[2]) / (fractions[1] - fractions[2]);
+                float barEndUv = uvs[8].y + (uvs[4].y - uvs[8].y) * segmentFraction;
+                uvs[0].y = barEndUv;
+                uvs[4].y = barEndUv;
+                uvs[1].y = barEndUv;
+                uvs[5].y = barEndUv;
+                uvs[2].y = barEndUv;
+                uvs[6].y = barEndUv;
+                uvs[3].y = barEndUv;
+                uvs[7].y = barEndUv;
             }
-            else if (barValue_ >= temf[3])
+            else if (barValue_ >= fractions[3])
             {
-                float temvalue = barValue_ * tem + temV3[12].y;
-                temV3[0].y = temvalue;
-                temV3[4].y = temvalue;
-                temV3[8].y = temvalue;
-                temV3[1].y = temvalue;
-                temV3[5].y = temvalue;
-                temV3[9].y = temvalue;
-                temV3[2].y = temvalue;
-                temV3[6].y = temvalue;
-                temV3[10].y = temvalue;
-                temV3[3].y = temvalue;
-                temV3[7].y = temvalue;
-                temV3[11].y = temvalue;
-                float temuvva = (barValue_ - temf[3]) / (temf[2] - temf[3]);
-                float temuvval = temV2[12].y + (temV2[8].y - temV2[12].y) * temuvva;
-                temV2[0].y = temuvval;
-                temV2[4].y = temuvval;
-                temV2[8].y = temuvval;
-                temV2[1].y = temuvval;
-                temV2[5].y = temuvval;
-                temV2[9].y = temuvval;
-                temV2[2].y = temuvval;
-                temV2[6].y = temuvval;
-                temV2[10].y = temuvval;
-                temV2[3].y = temuvval;
-                temV2[7].y = temuvval;
-                temV2[11].y = temuvval;
+                float barEnd = barValue_ * length + vertices[12].y;
+                vertices[0].y = barEnd;
+                vertices[4].y = barEnd;
+                vertices[8].y = barEnd;
+                vertices[1].y = barEnd;
+                vertices[5].y = barEnd;
+                vertices[9].y = barEnd;
+                vertices[2].y = barEnd;
+                vertices[6].y = barEnd;
+                vertices[10].y = barEnd;
+                vertices[3].y = barEnd;
+                vertices[7].y = barEnd;
+                vertices[11].y = barEnd;
+                float segmentFraction = (barValue_ - fractions[3]) / (fractions[2] - fractions[3]);
+                float barEndUv = uvs[12].y + (uvs[8].y - uvs[12].y) * segmentFraction;
+                uvs[0].y = barEndUv;
+                uvs[4].y = barEndUv;
+                uvs[8].y = barEndUv;
+                uvs[1].y = barEndUv;
+                uvs[5].y = barEndUv;
+                uvs[9].y = barEndUv;
+                uvs[2].y = barEndUv;
+                uvs[6].y = barEndUv;
+                uvs[10].y = barEndUv;
+                uvs[3].y = barEndUv;
+                uvs[7].y = barEndUv;
+                uvs[11].y = barEndUv;
             }
         }
-        _mesh.vertices = temV3;
-        _mesh.uv = temV2;
+        _mesh.vertices = vertices;
+        _mesh.uv = uvs;
     }
     /// <summary>
     /// Execute all lazy update commands.
