@@ -28,7 +28,7 @@ public class AtlasTests
 	static Mesh MeshOf(exSprite sprite) { return sprite.meshFilter.sharedMesh; }
 
 	// UVs as atlas pixels, counted from the top as tiles are.
-	static string Pixels(Vector2[] uvs, int size = 1024)
+	static string Pixels(Vector2[] uvs, int size = Atlas.AtlasSize)
 	{
 		return string.Join(" ", uvs.Select(p => "(" + p.x * size + ", " + (1 - p.y) * size + ")"));
 	}
@@ -64,9 +64,9 @@ public class AtlasTests
 		Assert.Equal(new[] { 0, 2, 1, 1, 2, 3 }, MeshOf(a).triangles);
 		// Each UV rect is the picture (64 x 64, 32 x 48) inside its 1 px padded tile.
 		var uvA = MeshOf(a).uv;
-		Assert.Equal(64, (uvA[1].x - uvA[0].x) * 1024);
-		Assert.Equal(64, (uvA[2].y - uvA[0].y) * 1024);
-		Assert.Equal(32, (MeshOf(b).uv[1].x - MeshOf(b).uv[0].x) * 1024);
+		Assert.Equal(64, (uvA[1].x - uvA[0].x) * Atlas.AtlasSize);
+		Assert.Equal(64, (uvA[2].y - uvA[0].y) * Atlas.AtlasSize);
+		Assert.Equal(32, (MeshOf(b).uv[1].x - MeshOf(b).uv[0].x) * Atlas.AtlasSize);
 		var material = a.GetComponent<Renderer>().sharedMaterial;
 		Assert.Contains(root.GetComponent<DynamicAtlasManager>().dynamicsAtlasList, atlas => atlas.texture == material.mainTexture);
 		Assert.Same(Scene.DefaultShader, material.shader);

@@ -109,7 +109,7 @@ public static class Scene
 		var material = sprite.GetComponent<Renderer>().sharedMaterial;
 		var atlas = material.mainTexture as RenderTexture;
 		var uv = sprite.meshFilter.sharedMesh.uv;
-		Console.WriteLine(sprite.textureName + ": UVs in atlas pixels from the top " + string.Join(" ", uv.Select(p => "(" + p.x * 1024 + ", " + (1 - p.y) * 1024 + ")"))
+		Console.WriteLine(sprite.textureName + ": UVs in atlas pixels from the top " + string.Join(" ", uv.Select(p => "(" + p.x * DynamicAtlas.DynamicAtlas.AtlasSize + ", " + (1 - p.y) * DynamicAtlas.DynamicAtlas.AtlasSize + ")"))
 			+ ", material " + material.shader.name + " on the atlas texture: " + (atlas != null && atlas == Atlases().First().texture));
 	}
 
